@@ -1,0 +1,10 @@
+using System;
+
+[Flags]
+public enum RegChangeNotifyFilter
+{
+    Key = 1,
+    Attribute = 2,
+    Value = 4,
+    Security = 8
+}
