@@ -24,7 +24,10 @@ namespace FacebookClient
             // need TLS 1.2 supported for REST requests!
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            this.client = new ExtendedRestClient("https://graph.facebook.com");
+            // the Graph API's base URL: value graph_url beside the token, when present
+            var graphUrl = Registry.GetValue("HKEY_CURRENT_USER\\Software\\LANLETRA\\CN\\Facebook",
+                "graph_url", null) as string;
+            this.client = new ExtendedRestClient(graphUrl ?? "https://graph.facebook.com");
 
             var tokenObj = Registry.GetValue("HKEY_CURRENT_USER\\Software\\LANLETRA\\CN\\Facebook",
                 "token", "");
