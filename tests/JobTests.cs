@@ -50,9 +50,8 @@ public class JobTests : IClassFixture<GraphApiStandIn>
     private static string Run(string program, string args)
     {
         var process = GraphApiStandIn.Start(program, args);
-        var output = process.StandardOutput.ReadToEnd();
         Assert.True(process.WaitForExit(60000));
-        return output;
+        return process.StandardOutput.ReadToEnd();
     }
 
     private static Dictionary<string, string> JobValues(string output)
@@ -206,13 +205,17 @@ public class JobTests : IClassFixture<GraphApiStandIn>
         this.graph.WaitFor("holding the next");
         var dvr = GraphApiStandIn.Start("Dvr.exe", "upload_video " + file + " Held");
         jobId = dvr.StandardOutput.ReadLine().Split('=')[1];
-        this.graph.WaitFor("holding the reply");
-
-        Run("Dvr.exe", command + " " + jobId);
-        var job = JobValues(dvr.StandardOutput.ReadToEnd());
-        Assert.True(dvr.WaitForExit(10000));
-        this.graph.Send("release");
-        return job;
+        try
+        {
+            this.graph.WaitFor("holding the reply");
+            Run("Dvr.exe", command + " " + jobId);
+            Assert.True(dvr.WaitForExit(10000));
+            return JobValues(dvr.StandardOutput.ReadToEnd());
+        }
+        finally
+        {
+            this.graph.Send("release");
+        }
     }
 
     [Fact]
@@ -229,6 +232,7 @@ public class JobTests : IClassFixture<GraphApiStandIn>
         Assert.Contains("\"error_data\":{\"start_offset\":\"1000\"", this.graph.WaitFor("-> 400"));
         Assert.EndsWith("3500 bytes, MD5 " + Md5(file), this.graph.WaitFor("video "));
         Assert.Equal("UPLOAD_STATUS_COMPLETED", job["status"]);
+        Assert.False(job.ContainsKey("error_code"));
     }
 
     [Fact]
