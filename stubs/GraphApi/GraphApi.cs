@@ -77,7 +77,7 @@ class GraphApi
                 }
             }
         }) { IsBackground = true }.Start();
-        Console.WriteLine("user {0} ({1}) signed in; listening on {2}", userId, userName, baseUrl);
+        Console.WriteLine("user {0} ({1}) signed in with token {2}; listening on {3}", userId, userName, token, baseUrl);
 
         while (true)
         {
