@@ -234,26 +234,21 @@ class GraphApi
         {
             sessionId = NewId();
             upload = uploads[sessionId] = new Upload { Size = long.Parse(p["file_size"]), VideoId = long.Parse(NewId()) };
-            return new
-            {
-                video_id = upload.VideoId.ToString(),
-                upload_session_id = sessionId,
-                start_offset = "0",
-                end_offset = Math.Min(chunkSize, upload.Size).ToString()
-            };
+            var first = NextChunk(upload);
+            first["video_id"] = upload.VideoId.ToString();
+            first["upload_session_id"] = sessionId;
+            return first;
         }
         if (sessionId == null || !uploads.TryGetValue(sessionId, out upload))
         {
             status = 400;
             return Error("Invalid upload session.", "OAuthException", 6000);
         }
-        var received = upload.Bytes.Length;
-        var next = new { start_offset = received.ToString(), end_offset = Math.Min(received + chunkSize, upload.Size).ToString() };
         if (phase == "finish")
         {
-            return new { success = received == upload.Size };
+            return new { success = upload.Bytes.Length == upload.Size };
         }
-        if (phase != "transfer" || p["start_offset"] != received.ToString() || !files.ContainsKey("video_file_chunk"))
+        if (phase != "transfer" || p["start_offset"] != upload.Bytes.Length.ToString() || !files.ContainsKey("video_file_chunk"))
         {
             // the chunk it wants, as Facebook does
             status = 400;
@@ -264,15 +259,14 @@ class GraphApi
                     message = "Start offset does not match the expected one.",
                     type = "OAuthException",
                     code = 6000,
-                    error_data = next
+                    error_data = NextChunk(upload)
                 }
             };
         }
 
         var chunk = files["video_file_chunk"];
         upload.Bytes.Write(chunk, 0, chunk.Length);
-        received = upload.Bytes.Length;
-        if (received == upload.Size)
+        if (upload.Bytes.Length == upload.Size)
         {
             Received("video", upload.VideoId.ToString(), upload.Bytes.ToArray());
         }
@@ -282,7 +276,18 @@ class GraphApi
             Console.WriteLine("holding the reply to the chunk at {0}", p["start_offset"]);
             release.WaitOne();
         }
-        return new { start_offset = received.ToString(), end_offset = Math.Min(received + chunkSize, upload.Size).ToString() };
+        return NextChunk(upload);
+    }
+
+    // the offsets of the chunk it wants next, as strings like Facebook's
+    static Dictionary<string, object> NextChunk(Upload upload)
+    {
+        var received = upload.Bytes.Length;
+        return new Dictionary<string, object>
+        {
+            { "start_offset", received.ToString() },
+            { "end_offset", Math.Min(received + chunkSize, upload.Size).ToString() }
+        };
     }
 
     static void Received(string kind, string id, byte[] bytes)
